@@ -1,0 +1,24 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.EventSystems;
+
+public class SendCommand : MonoBehaviour
+{
+    [SerializeField] CommandSender.Command command;
+    [SerializeField] CommandSender sender;
+
+    void sendCommad()
+    {
+        if (sender == null)
+        {
+            throw new System.Exception("Failed to init, sender is null.");
+        }
+
+        sender.SendCommand(command);
+    }
+
+    private void OnEnable()
+    {
+        sendCommad();
+    }
+}
