@@ -83,7 +83,7 @@ public class LandmarksReceiver : MonoBehaviour
                 byte[] data = new byte[numByteLength];
 
                 // read data chunks
-                while ((numBytes = stream.Read(bytes, 0, Math.Min((int)numByteLength - byteCount, BYTE_BUFFER_SIZE))) != 0)
+                while (byteCount < numByteLength && (numBytes = stream.Read(bytes, 0, Math.Min((int)numByteLength - byteCount, BYTE_BUFFER_SIZE))) != 0)
                 {
                     Array.ConstrainedCopy(bytes, 0, data, byteCount, numBytes);
                     byteCount += numBytes;

@@ -9,7 +9,7 @@ public class TransitionController : MonoBehaviour
     private readonly int _progressId = Shader.PropertyToID("_Progress");
     public float progress = 1.0f;
 
-    private void Start()
+    private void Awake()
     {
         _animator = gameObject.GetComponent<Animator>();
         _image = gameObject.GetComponent<Image>();

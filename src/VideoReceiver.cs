@@ -85,7 +85,7 @@ public class VideoReceiver : MonoBehaviour
 
                 // read frame data
                 byte[] renderData = new byte[length];
-                while ((numBytes = stream.Read(bytes, 0, Math.Min((int)length - byteCount, BYTE_BUFFER_SIZE))) != 0)
+                while (byteCount < length && (numBytes = stream.Read(bytes, 0, Math.Min((int)length - byteCount, BYTE_BUFFER_SIZE))) != 0)
                 {
                     Array.ConstrainedCopy(bytes, 0, renderData, byteCount, numBytes);
                     byteCount += numBytes;
