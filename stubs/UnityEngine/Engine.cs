@@ -94,7 +94,7 @@ namespace UnityEngine
             if (!running) return;
             bool active = o.activeInHierarchy;
             foreach (var b in o.components.OfType<Behaviour>().ToArray())
-                if (b.live != active && !b.destroyed)
+                if (b.live != active)
                 {
                     b.live = active;
                     if (active) b.Enabled();
