@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using UnityEngine;
 using System;
 using System.Net.Sockets;
@@ -8,8 +9,8 @@ using System.Text;
 
 public class CommandSender : MonoBehaviour
 {
-    private Queue<Command> commandQueue = new Queue<Command>();
-    private Queue<CommandSender.Event> eventQueue = new Queue<CommandSender.Event>();
+    private ConcurrentQueue<Command> commandQueue = new ConcurrentQueue<Command>();
+    private ConcurrentQueue<CommandSender.Event> eventQueue = new ConcurrentQueue<CommandSender.Event>();
     public enum Command { Activation, Photo, Confirmation };
 
     [Serializable]
@@ -139,5 +140,6 @@ public class CommandSender : MonoBehaviour
     void OnApplicationQuit()
     {
         clientThread.Abort();
+        socket?.Close();
     }
 }

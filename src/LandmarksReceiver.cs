@@ -78,7 +78,8 @@ public class LandmarksReceiver : MonoBehaviour
                 int numBytes;
 
                 // read header
-                if (stream.Read(b, 0, 4) == 0) throw new SocketException();
+                for (int n = 0, r; n < 4; n += r)
+                    if ((r = stream.Read(b, n, 4 - n)) == 0) throw new SocketException();
                 uint numByteLength = (uint)BitConverter.ToInt32(b);
                 byte[] data = new byte[numByteLength];
 
@@ -103,5 +104,6 @@ public class LandmarksReceiver : MonoBehaviour
     void OnApplicationQuit()
     {
         clientThread.Abort();
+        socket?.Close();
     }
 }

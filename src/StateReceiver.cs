@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using UnityEngine;
 using System;
 using System.Net.Sockets;
@@ -9,7 +10,7 @@ using System.Text;
 
 public class StateReceiver : MonoBehaviour
 {
-    private Queue<string> messageQueue = new Queue<string>();
+    private ConcurrentQueue<string> messageQueue = new ConcurrentQueue<string>();
     private static StateReceiver INSTANCE = null;
     static int BYTE_BUFFER_SIZE = 1_024;
     public string serverAddress = "localhost";
@@ -72,7 +73,8 @@ public class StateReceiver : MonoBehaviour
 
 
                 // read header
-                if (stream.Read(b, 0, 4) == 0) throw new SocketException();
+                for (int n = 0, r; n < 4; n += r)
+                    if ((r = stream.Read(b, n, 4 - n)) == 0) throw new SocketException();
                 uint numByteLength = (uint)BitConverter.ToInt32(b);
                 byte[] data = new byte[numByteLength];
 
@@ -96,5 +98,6 @@ public class StateReceiver : MonoBehaviour
     void OnApplicationQuit()
     {
         clientThread.Abort();
+        socket?.Close();
     }
 }

@@ -39,6 +39,7 @@ public class Timeout : MonoBehaviour
             }
 
             targetFunction.Invoke();
+            timedelta = timeout;
         }
     }
 }

@@ -31,6 +31,7 @@ public class UIScreenManager : MonoBehaviour
     {
         if (newScreen != null && newScreen != currentScreen)
         {
+            currentScreenIndex = screens.IndexOf(newScreen);
             StartCoroutine(Transition(newScreen));
         }
     }

@@ -69,17 +69,17 @@ public class VideoReceiver : MonoBehaviour
                 int numBytes;
 
                 // read header
-                if (stream.Read(b, 0, 4) == 0) throw new SocketException();
+                ReadWord(stream, b);
                 frameNumber = (uint)BitConverter.ToInt32(b);
-                stream.Read(b, 0, 4);
+                ReadWord(stream, b);
                 length = (uint)BitConverter.ToInt32(b);
-                stream.Read(b, 0, 4);
+                ReadWord(stream, b);
                 stride = (uint)BitConverter.ToInt32(b);
-                stream.Read(b, 0, 4);
+                ReadWord(stream, b);
                 width = (uint)BitConverter.ToInt32(b);
-                stream.Read(b, 0, 4);
+                ReadWord(stream, b);
                 top = (uint)BitConverter.ToInt32(b);
-                stream.Read(b, 0, 4);
+                ReadWord(stream, b);
                 left = (uint)BitConverter.ToInt32(b);
                 height = length / stride;
 
@@ -100,8 +100,16 @@ public class VideoReceiver : MonoBehaviour
         }
     }
 
+    // Reads all four bytes of a header word, which may arrive in pieces.
+    private static void ReadWord(NetworkStream stream, byte[] b)
+    {
+        for (int n = 0, r; n < 4; n += r)
+            if ((r = stream.Read(b, n, 4 - n)) == 0) throw new SocketException();
+    }
+
     void OnApplicationQuit()
     {
         clientThread.Abort();
+        socket?.Close();
     }
 }

@@ -7,10 +7,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
 using Xunit.Abstractions;
@@ -72,11 +74,20 @@ public class KioskTests
         return client.Result.GetStream();
     }
 
-    static void Send(BinaryWriter writer, string json)
+    static byte[] Message(string json)
     {
         var data = Encoding.UTF8.GetBytes(json);
-        writer.Write(data.Length);
-        writer.Write(data);
+        return BitConverter.GetBytes(data.Length).Concat(data).ToArray();
+    }
+
+    static void Send(BinaryWriter writer, string json) => writer.Write(Message(json));
+
+    /// <summary>Sends the bytes in two pieces, split at the given index, as TCP may deliver them.</summary>
+    static void SendSplit(BinaryWriter writer, byte[] bytes, int at)
+    {
+        writer.Write(bytes, 0, at);
+        Thread.Sleep(100);
+        writer.Write(bytes, at, bytes.Length - at);
     }
 
     static void HandsUp(bool up)
@@ -172,7 +183,9 @@ public class KioskTests
         HandsUp(false);
         Run(Dt * 2);
         Assert.Equal(-1, Fill("Cta"));
-        HandsUp(true);
+        // Hands up, its length arriving in two pieces.
+        foreach (var writer in control) SendSplit(writer, Message("{\"hands_up\":true}"), 2);
+        Thread.Sleep(300);
         Run(2.2f);
         Assert.True(Fill("Cta") >= 1);
         Assert.False(Find("Cta").activeSelf);
@@ -209,6 +222,12 @@ public class KioskTests
         Engine.Click("Confirm");
         Until(() => Find("Thanks").activeSelf);
         Assert.Equal("{\"command\":\"confirmation\"}", Command());
+
+        // This thread queues while the sender's thread takes: none may be lost or made up.
+        var sender = Find("Backend").GetComponent<CommandSender>();
+        for (int i = 0; i < 20000; i++) sender.SendCommand(CommandSender.Command.Photo);
+        for (int i = 0; i < 20000; i++) Assert.Equal("{\"command\":\"photo\"}", Command());
+        Assert.False(commands.TryTake(out _, 300));
     }
 
     [Fact]
@@ -228,6 +247,9 @@ public class KioskTests
     public void TimeoutGoesBackToActivation()
     {
         Home();
+        int shown = 0;
+        var reset = typeof(ActivationControler).GetField("resetAnimationsHook", BindingFlags.Instance | BindingFlags.NonPublic);
+        ((UnityEvent)reset.GetValue(Find("Activation").GetComponent<ActivationControler>())).AddListener(() => shown++);
         Run(1, "space");
         Assert.Equal("{\"command\":\"photo\"}", Command());
         Run(8.5f);
@@ -242,6 +264,7 @@ public class KioskTests
         Assert.Same(Find("Thanks"), manager.currentScreen);
         Run(5.5f);
         Assert.Same(Find("Activation"), manager.currentScreen);
+        Assert.Equal(2, shown);
         Assert.Equal(new[] { "{\"command\":\"photo\"}", "{\"command\":\"confirmation\"}" }, new[] { Command(), Command() });
         Assert.False(commands.TryTake(out _, 300));
     }
@@ -256,6 +279,11 @@ public class KioskTests
         Until(() => image.texture?.width == 3);
         Assert.Equal(2, image.texture.height);
         Assert.Equal(pixels, image.texture.GetRawTextureData());
+
+        // A header field that arrives in two pieces.
+        SendSplit(video, new[] { 2, pixels.Length, 8, 2, 0, 0 }.SelectMany(BitConverter.GetBytes).Concat(pixels).ToArray(), 6);
+        Until(() => image.texture.width == 2);
+        Assert.Equal(3, image.texture.height);
     }
 
     [Fact]
@@ -275,6 +303,11 @@ public class KioskTests
             Assert.Equal(x, Find(marker).transform.localPosition.x, 2);
             Assert.Equal(y, Find(marker).transform.localPosition.y, 2);
         }
+
+        // A length that arrives in two pieces.
+        points[12] = "{\"x\":0.25,\"y\":0.25,\"z\":0}";
+        SendSplit(landmarks, Message("{\"landmarks\":[" + string.Join(",", points) + "]}"), 2);
+        Until(() => Find("RightShoulder").transform.localPosition.x == -270);
     }
 
     [Fact]
