@@ -10,7 +10,7 @@ public class ActivationControler : MonoBehaviour
     [SerializeField] private GameObject ctaHandFilled;
     [SerializeField] private GameObject counterParent;
     [SerializeField] private GameObject shadeOverlay;
-    private float activationDetla;
+    private float activationDelta;
     private bool calbetroActivation;
 
     [SerializeField] private UnityEvent startAnimationsHook;
@@ -33,7 +33,7 @@ public class ActivationControler : MonoBehaviour
         shadeOverlay.SetActive(true);
         counterParent.SetActive(false);
 
-        activationDetla = activationTime;
+        activationDelta = activationTime;
 
         resetAnimationsHook.Invoke();
     }
@@ -56,7 +56,7 @@ public class ActivationControler : MonoBehaviour
     void Update()
     {
 
-        if (activationDetla < 0.0)
+        if (activationDelta < 0.0)
         {
             if (!started)
             {
@@ -73,14 +73,14 @@ public class ActivationControler : MonoBehaviour
         {
             if (calbetroActivation)
             {
-                activationDetla -= Time.deltaTime;
+                activationDelta -= Time.deltaTime;
 
-                float value = Mathf.Max(0.0f, (activationTime - activationDetla) / activationTime) * 2f - 1f;
+                float value = Mathf.Max(0.0f, (activationTime - activationDelta) / activationTime) * 2f - 1f;
                 ctaHandFilled.GetComponent<SpriteRenderer>().material.SetFloat("_ProgressBorder", value);
             }
             else
             {
-                activationDetla = activationTime;
+                activationDelta = activationTime;
                 ctaHandFilled.GetComponent<SpriteRenderer>().material.SetFloat("_ProgressBorder", -1f);
             }
 

@@ -6,7 +6,7 @@ public class SendCommand : MonoBehaviour
     [SerializeField] CommandSender.Command command;
     [SerializeField] CommandSender sender;
 
-    void sendCommad()
+    void sendCommand()
     {
         if (sender == null)
         {
@@ -18,6 +18,6 @@ public class SendCommand : MonoBehaviour
 
     private void OnEnable()
     {
-        sendCommad();
+        sendCommand();
     }
 }
