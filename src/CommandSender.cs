@@ -113,9 +113,7 @@ public class CommandSender : MonoBehaviour
                 if (commandQueue.TryDequeue(out Command command))
                 {
                     byte[] data = CommandToBytes(command);
-                    int len = data.Length;
-                    
-                    stream.Write(BitConverter.GetBytes(len));
+                    stream.Write(BitConverter.GetBytes(data.Length));
                     stream.Write(data);
                     stream.Flush();
                 }
@@ -123,9 +121,7 @@ public class CommandSender : MonoBehaviour
                 if (eventQueue.TryDequeue(out CommandSender.Event eventData))
                 {
                     byte[] eventBytes = System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(eventData));
-                    int eventLength = eventBytes.Length;
-
-                    stream.Write(BitConverter.GetBytes(eventLength));
+                    stream.Write(BitConverter.GetBytes(eventBytes.Length));
                     stream.Write(eventBytes);
                     stream.Flush();
                 }

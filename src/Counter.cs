@@ -29,9 +29,7 @@ public class Counter : MonoBehaviour
 
         animator.speed = 1.0f;
 
-        int layer = 0;
-        float progress = 0.0f;
-        animator.Play("Countdown", layer, progress);
+        animator.Play("Countdown", 0, 0.0f);
     }
 
     // Update is called once per frame
