@@ -25,7 +25,7 @@ public class LandmarksReceiver : MonoBehaviour
 
     private static LandmarksReceiver INSTANCE = null;
 
-    static int BYTE_BUFFER_SIZE = 1_024;
+    static int BYTE_BUFFER_SIZE = 1024;
     public string serverAddress = "localhost";
     public int serverPort = 9000;
     private TcpClient socket;

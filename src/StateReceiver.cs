@@ -12,7 +12,7 @@ public class StateReceiver : MonoBehaviour
 {
     private ConcurrentQueue<string> messageQueue = new ConcurrentQueue<string>();
     private static StateReceiver INSTANCE = null;
-    static int BYTE_BUFFER_SIZE = 1_024;
+    static int BYTE_BUFFER_SIZE = 1024;
     public string serverAddress = "localhost";
     public int serverPort = 10000;
     private TcpClient socket;

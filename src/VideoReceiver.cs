@@ -6,9 +6,9 @@ using System.Threading;
 public class VideoReceiver : MonoBehaviour
 {
     private static VideoReceiver INSTANCE = null;
-    static int BYTE_BUFFER_SIZE = 1_024;
+    static int BYTE_BUFFER_SIZE = 1024;
     public string serverAddress = "localhost";
-    public int serverPort = 8_001;
+    public int serverPort = 8001;
     private TcpClient socket;
     private Thread clientThread;
     private uint frameNumber;
